@@ -81,8 +81,8 @@ namespace Xmas2023
                 gfx.CopyFromScreen(0, 0, 0, 0, System.Windows.Forms.Screen.PrimaryScreen.Bounds.Size);
             }
 
-            _screenWidth = GraphicsDevice.PresentationParameters.BackBufferWidth;
-            _screenHeight = GraphicsDevice.PresentationParameters.BackBufferHeight;
+            _screenWidth = _graphics.PreferredBackBufferWidth;
+            _screenHeight = _graphics.PreferredBackBufferHeight;
 
             _background = new Texture2D(GraphicsDevice, _screenWidth, _screenHeight);
 

@@ -1,0 +1,119 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Runtime.InteropServices;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Media;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Xmas2023.Tests
+{
+    // The real Xmas through Game.Run; EachFrame sees every drawn frame before it is presented.
+    internal class WatchedXmas : Xmas
+    {
+        public Action<WatchedXmas> EachFrame = game => { };
+        public TimeSpan Limit = TimeSpan.FromSeconds(30);
+        public bool TimedOut;
+        private readonly Stopwatch _clock = Stopwatch.StartNew();
+
+        public TimeSpan Elapsed => _clock.Elapsed;
+
+        public Color[] Screen()
+        {
+            var pixels = new Color[GraphicsDevice.PresentationParameters.BackBufferWidth * GraphicsDevice.PresentationParameters.BackBufferHeight];
+            GraphicsDevice.GetBackBufferData(pixels);
+            return pixels;
+        }
+
+        protected override void Draw(GameTime gameTime)
+        {
+            base.Draw(gameTime);
+            EachFrame(this);
+            if (Elapsed > Limit)
+            {
+                TimedOut = true;
+                Exit();
+            }
+        }
+    }
+
+    public class XmasTests
+    {
+        private static readonly Color Desktop = new Color(0x33, 0x66, 0xaa);
+
+        [DllImport("libSDL2-2.0.so.0")]
+        private static extern void SDL_HideWindow(IntPtr window);
+
+        // MonoGame deletes a disposed Game's GL context at the next Game's first frame, after SDL has closed
+        // its display, which crashes Mesa; so each finished game is kept, its window hidden and its song stopped.
+        private static readonly List<Xmas> Finished = new List<Xmas>();
+
+        private static void Run(WatchedXmas game)
+        {
+            Finished.Add(game);
+            game.Run();
+            SDL_HideWindow(game.Window.Handle);
+            MediaPlayer.Stop();
+            Assert.False(game.TimedOut, "the program was still running at the time limit");
+        }
+
+        // A window of one colour over the whole desktop, which is what Xmas captures.
+        private static Process CoverDesktop()
+        {
+            var logo = Process.Start("xlogo", "-bg #3366aa -fg #3366aa -geometry 4000x4000+0+0");
+            Process.Start(new ProcessStartInfo("xdotool", "search --sync --onlyvisible --class xlogo") { RedirectStandardOutput = true }).WaitForExit();
+            return logo;
+        }
+
+        [Fact]
+        public void StartShowsTheCapturedDesktop()
+        {
+            Color[] first = null;
+            var logo = CoverDesktop();
+            try
+            {
+                var game = new WatchedXmas { EachFrame = g => { first = g.Screen(); g.Exit(); } };
+                Run(game);
+            }
+            finally
+            {
+                logo.Kill();
+            }
+
+            Assert.True(first.Count(c => c == Desktop) > first.Length / 2, "the first frame does not show the desktop's colour");
+        }
+
+        [Fact]
+        public void MusicPlaysWinterWonderlandOnRepeat()
+        {
+            string song = null;
+            MediaState state = MediaState.Stopped;
+            var game = new WatchedXmas();
+            game.EachFrame = g =>
+            {
+                if (MediaPlayer.Queue.ActiveSong != null && g.Elapsed > MediaPlayer.Queue.ActiveSong.Duration + TimeSpan.FromSeconds(1))
+                {
+                    song = MediaPlayer.Queue.ActiveSong.Name;
+                    state = MediaPlayer.State;
+                    g.Exit();
+                }
+            };
+            Run(game);
+
+            Assert.Equal("WinterWonderland", song);
+            Assert.Equal(MediaState.Playing, state);
+        }
+
+        [Fact]
+        public void EscapeExits()
+        {
+            var game = new WatchedXmas { Limit = TimeSpan.FromSeconds(10) };
+            Process escape = null;
+            game.EachFrame = g => escape ??= Process.Start("sh", "-c \"xdotool keydown Escape; sleep 0.2; xdotool keyup Escape\"");
+            Run(game);
+        }
+    }
+}
