@@ -192,7 +192,7 @@ namespace Xmas2023
                 }
             }
 
-            _fallingPixels.RemoveAll(p => p.Position.Y > _screenHeight);
+            _fallingPixels.RemoveAll(p => p.Position.Y >= _screenHeight - (_baseLine[p.X / _scale] * _scale));
 
             _background.SetData(_rawTexture); 
 

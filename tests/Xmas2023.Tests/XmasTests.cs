@@ -115,5 +115,42 @@ namespace Xmas2023.Tests
             game.EachFrame = g => escape ??= Process.Start("sh", "-c \"xdotool keydown Escape; sleep 0.2; xdotool keyup Escape\"");
             Run(game);
         }
+
+        [Fact]
+        public void DesktopMeltsIntoSnowThatPilesUpRevealingTheGreeting()
+        {
+            Color[] last = null;
+            int width = 0, height = 0, frames = 0;
+            var logo = CoverDesktop();
+            try
+            {
+                var game = new WatchedXmas { IsFixedTimeStep = false, Limit = TimeSpan.FromMinutes(5) };
+                game.EachFrame = g =>
+                {
+                    width = g.GraphicsDevice.PresentationParameters.BackBufferWidth;
+                    height = g.GraphicsDevice.PresentationParameters.BackBufferHeight;
+                    // every 4x4 cell is picked, one a frame, then falls at 0.55 pixels a frame or faster
+                    if (++frames == width / 4 * (height / 4) + 2 * height)
+                    {
+                        last = g.Screen();
+                        g.Exit();
+                    }
+                };
+                Run(game);
+            }
+            finally
+            {
+                logo.Kill();
+            }
+
+            Assert.DoesNotContain(Desktop, last);
+            // each cell adds a tenth of a cell to its column's pile
+            int pileTop = height - height / 10 - 1;
+            Assert.DoesNotContain(Color.White, last.Take(pileTop * width));
+            for (int x = 0; x < width; x += 4)
+                Assert.Contains(Color.White, Enumerable.Range(pileTop, height - pileTop).Select(y => last[y * width + x]));
+            var greeting = last[height / 2 * width + width / 2];
+            Assert.True(greeting.R > 2 * greeting.G && greeting.R > 2 * greeting.B, $"the greeting does not show: {greeting}");
+        }
     }
 }
