@@ -51,37 +51,31 @@ namespace Xmas2023.Tests
         // its display, which crashes Mesa; so each finished game is kept, its window hidden and its song stopped.
         private static readonly List<Xmas> Finished = new List<Xmas>();
 
-        private static void Run(WatchedXmas game)
+        // coverDesktop: first a window of one colour over the whole desktop, which is what Xmas captures
+        private static void Run(WatchedXmas game, bool coverDesktop = false)
         {
-            Finished.Add(game);
-            game.Run();
-            SDL_HideWindow(game.Window.Handle);
-            MediaPlayer.Stop();
+            var logo = coverDesktop ? Process.Start("xlogo", "-bg #3366aa -fg #3366aa -geometry 4000x4000+0+0") : null;
+            try
+            {
+                if (coverDesktop)
+                    Process.Start(new ProcessStartInfo("xdotool", "search --sync --onlyvisible --class xlogo") { RedirectStandardOutput = true }).WaitForExit();
+                Finished.Add(game);
+                game.Run();
+                SDL_HideWindow(game.Window.Handle);
+                MediaPlayer.Stop();
+            }
+            finally
+            {
+                logo?.Kill();
+            }
             Assert.False(game.TimedOut, "the program was still running at the time limit");
-        }
-
-        // A window of one colour over the whole desktop, which is what Xmas captures.
-        private static Process CoverDesktop()
-        {
-            var logo = Process.Start("xlogo", "-bg #3366aa -fg #3366aa -geometry 4000x4000+0+0");
-            Process.Start(new ProcessStartInfo("xdotool", "search --sync --onlyvisible --class xlogo") { RedirectStandardOutput = true }).WaitForExit();
-            return logo;
         }
 
         [Fact]
         public void StartShowsTheCapturedDesktop()
         {
             Color[] first = null;
-            var logo = CoverDesktop();
-            try
-            {
-                var game = new WatchedXmas { EachFrame = g => { first = g.Screen(); g.Exit(); } };
-                Run(game);
-            }
-            finally
-            {
-                logo.Kill();
-            }
+            Run(new WatchedXmas { EachFrame = g => { first = g.Screen(); g.Exit(); } }, coverDesktop: true);
 
             Assert.True(first.Count(c => c == Desktop) > first.Length / 2, "the first frame does not show the desktop's colour");
         }
@@ -121,27 +115,19 @@ namespace Xmas2023.Tests
         {
             Color[] last = null;
             int width = 0, height = 0, frames = 0;
-            var logo = CoverDesktop();
-            try
+            var game = new WatchedXmas { IsFixedTimeStep = false, Limit = TimeSpan.FromMinutes(5) };
+            game.EachFrame = g =>
             {
-                var game = new WatchedXmas { IsFixedTimeStep = false, Limit = TimeSpan.FromMinutes(5) };
-                game.EachFrame = g =>
+                width = g.GraphicsDevice.PresentationParameters.BackBufferWidth;
+                height = g.GraphicsDevice.PresentationParameters.BackBufferHeight;
+                // every 4x4 cell is picked, one a frame, then falls at 0.55 pixels a frame or faster
+                if (++frames == width / 4 * (height / 4) + 2 * height)
                 {
-                    width = g.GraphicsDevice.PresentationParameters.BackBufferWidth;
-                    height = g.GraphicsDevice.PresentationParameters.BackBufferHeight;
-                    // every 4x4 cell is picked, one a frame, then falls at 0.55 pixels a frame or faster
-                    if (++frames == width / 4 * (height / 4) + 2 * height)
-                    {
-                        last = g.Screen();
-                        g.Exit();
-                    }
-                };
-                Run(game);
-            }
-            finally
-            {
-                logo.Kill();
-            }
+                    last = g.Screen();
+                    g.Exit();
+                }
+            };
+            Run(game, coverDesktop: true);
 
             Assert.DoesNotContain(Desktop, last);
             // each cell adds a tenth of a cell to its column's pile
