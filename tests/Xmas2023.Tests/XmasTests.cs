@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Media;
 using Xunit;
 
@@ -137,6 +138,37 @@ namespace Xmas2023.Tests
                 Assert.Contains(Color.White, Enumerable.Range(pileTop, height - pileTop).Select(y => last[y * width + x]));
             var greeting = last[height / 2 * width + width / 2];
             Assert.True(greeting.R > 2 * greeting.G && greeting.R > 2 * greeting.B, $"the greeting does not show: {greeting}");
+        }
+
+        [Fact]
+        public void RegainingFocusRestoresFullScreen()
+        {
+            var game = new WatchedXmas();
+            var graphics = (GraphicsDeviceManager)game.Services.GetService<IGraphicsDeviceService>();
+            int toggles = 0, step = 0, frames = 0;
+            graphics.PreparingDeviceSettings += (sender, e) => toggles++;
+            game.EachFrame = g =>
+            {
+                // the covering xlogo takes the focus, asked again while the start's own focus events take it back
+                if (step == 0 && g.IsActive && ++frames % 30 == 0)
+                    Process.Start("xdotool", "search --onlyvisible --class xlogo windowfocus");
+                else if (step == 0 && !g.IsActive && frames >= 30)
+                {
+                    toggles = 0;
+                    Process.Start("sh", $"-c \"xdotool windowfocus $(xdotool search --onlyvisible --pid {Environment.ProcessId})\"");
+                    step = 1;
+                }
+                else if (step == 1 && g.IsActive)
+                    step = 2;
+                else if (step >= 2 && ++step == 30)
+                    g.Exit();
+            };
+            Run(game, coverDesktop: true);
+
+            var display = GraphicsAdapter.DefaultAdapter.CurrentDisplayMode;
+            Assert.Equal(2, toggles);
+            Assert.True(graphics.IsFullScreen);
+            Assert.Equal((display.Width, display.Height), (game.Window.ClientBounds.Width, game.Window.ClientBounds.Height));
         }
     }
 }
