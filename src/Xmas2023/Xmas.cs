@@ -87,8 +87,7 @@ namespace Xmas2023
             _background = new Texture2D(GraphicsDevice, _screenWidth, _screenHeight);
 
             _textureWhite = new Texture2D(GraphicsDevice, 1, 1);
-            int whiteColor = int.MaxValue;
-            _textureWhite.SetData(new[] { whiteColor });
+            _textureWhite.SetData(new[] { int.MaxValue });
 
             _baseLine = new float[_screenWidth / _scale];
 
@@ -115,9 +114,7 @@ namespace Xmas2023
                 pixelPtr[i] = (pixelPtr[i] & 0xFF) << 16 | (pixelPtr[i] & 0xFF00) | (pixelPtr[i] & 0xFF0000) >> 16 | (pixelPtr[i] & 0xFF000000);
             }
 
-            int length = bitmapData.Height * bitmapData.Stride;
-
-            _rawTexture = new byte[length];
+            _rawTexture = new byte[bitmapData.Height * bitmapData.Stride];
 
             System.Runtime.InteropServices.Marshal.Copy(bitmapData.Scan0, _rawTexture, 0, _rawTexture.Length);
 
@@ -209,9 +206,9 @@ namespace Xmas2023
             _spriteBatch.Draw(_textureXmas, new Vector2(_screenWidth / 2 - _textureXmas.Width / 2, _screenHeight / 2 - _textureXmas.Height / 2), Color.White);
             _spriteBatch.Draw(_background, Vector2.Zero, Color.White);
             _spriteBatch.Draw(_textureXmas, new Vector2(_screenWidth / 2 - _textureXmas.Width / 2, _screenHeight / 2 - _textureXmas.Height / 2), new Color(0.3f, 0.3f, 0.3f, 0.1f));
-            foreach (var e in _fallingPixels)
+            foreach (var fallingPixel in _fallingPixels)
             {
-                _spriteBatch.Draw(_textureWhite, new Rectangle((int)e.Position.X, (int)e.Position.Y, _scale, _scale), Color.White);
+                _spriteBatch.Draw(_textureWhite, new Rectangle((int)fallingPixel.Position.X, (int)fallingPixel.Position.Y, _scale, _scale), Color.White);
             }
 
             _spriteBatch.End();
